@@ -57,18 +57,19 @@ namespace ObvaRo.JallaTo
 			    int numSockets = DEFAULT_NUMBER_SOCKETS;
 			    string portString = args.Select(arg => portRegex.Match(arg)).FirstOrDefault(m => m.Success)?.Groups["port"].Value;
 				int port = DEFAULT_PORT;
-			    // int.TryParse writes 0 to numSockets on failure, so the default must be restored
-			    // before it is used; it is passed on as 0 here. Negative or zero values that parse
-			    // are passed through unchecked.
+			    // int.TryParse writes 0 to numSockets on failure, so the default is restored
+			    // before it is used. Negative or zero values that parse are passed through unchecked.
 			    if (connsString != null && !int.TryParse(connsString, out numSockets))
 			    {
 			        logger.Warn("Invalid number of connections given: '{0}'. Using default of {1}", connsString, DEFAULT_NUMBER_SOCKETS);
+			        numSockets = DEFAULT_NUMBER_SOCKETS;
 			    }
-                // The same applies to port: a failed parse leaves it 0, not DEFAULT_PORT. A parsed
-                // value is not range-checked.
+                // The same applies to port: a failed parse leaves it 0, so DEFAULT_PORT is restored.
+                // A parsed value is not range-checked.
                 if (portString != null && !int.TryParse(portString, out port))
                 {
                     logger.Warn("Invalid port given: '{0}'. Using default of {1}", portString, DEFAULT_PORT);
+                    port = DEFAULT_PORT;
                 }
 
                 // Any argument not starting with "--" is a signal file, so a mistyped option such
